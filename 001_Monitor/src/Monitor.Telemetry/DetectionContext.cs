@@ -1,0 +1,6 @@
+namespace Monitor.Telemetry;
+
+internal sealed record DetectionContext
+{
+    public required string Type { get; init; }
+}

@@ -1,0 +1,6 @@
+namespace Monitor;
+
+internal static class ExitCodes
+{
+    internal const int RestartRequested = 78;
+}

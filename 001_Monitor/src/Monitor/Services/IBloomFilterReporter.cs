@@ -1,0 +1,9 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Monitor.Services;
+
+internal interface IBloomFilterReporter
+{
+    Task TryReportPendingAsync(CancellationToken cancellationToken);
+}

@@ -1,0 +1,7 @@
+namespace Monitor.Abstraction.Providers;
+
+public interface IProvisioningKeyProvider
+{
+    string? GetProvisioningKey();
+    string? GetRegistrationId();
+}

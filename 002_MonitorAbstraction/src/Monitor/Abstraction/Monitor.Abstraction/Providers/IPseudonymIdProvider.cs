@@ -1,0 +1,6 @@
+namespace Monitor.Abstraction.Providers;
+
+public interface IPseudonymIdProvider
+{
+    string? PseudonymId { get; }
+}
