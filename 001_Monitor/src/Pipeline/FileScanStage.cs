@@ -56,7 +56,7 @@ internal sealed partial class FileScanStage : PipelineStage<FileSystemEvent, Has
         // Initial capacity matches the old default — not derived from
         // InputQueueCapacity (that queue buffers FileSystemEvent, not HashMatch).
         // 8192 entries × (8-byte key + 8-byte expiry) ≈ 130 KB.
-        _hashDedup = new FileHashDedupeCache(initialCapacity: 8192, expiryMs: 30_000L);
+        _hashDedup = new FileHashDedupeCache(capacity: 8192, windowMilliseconds: 30_000L);
 
         _getFileLength = getFileLength ?? RandomAccess.GetLength;
         _copyCorrelationCache = copyCorrelationCache ?? new NullCopyCorrelationCache();
@@ -176,12 +176,12 @@ internal sealed partial class FileScanStage : PipelineStage<FileSystemEvent, Has
 
             if (_copyCorrelationCache.TryGetCopy(sha1Hex, input.ProcessId, input.Timestamp.Ticks, TimeSpan.FromSeconds(30), out var correlatedSourcePath))
             {
-                if (eventCorrelation.EventType is FileEventType.Created or FileEventType.Changed)
+                if (eventCorrelation.EventType is FileEventType.Create or FileEventType.Close)
                 {
                     if (!string.Equals(correlatedSourcePath, input.FilePath, StringComparison.OrdinalIgnoreCase))
                     {
-                        eventCorrelation.EventType = FileEventType.Copied;
-                        eventCorrelation.Confidence = FileActionConfidence.Confirmed;
+                        eventCorrelation.EventType = FileEventType.Copy;
+                        eventCorrelation.Confidence = FileActionConfidence.High;
                         eventCorrelation.PreviousPath = correlatedSourcePath;
                     }
                 }

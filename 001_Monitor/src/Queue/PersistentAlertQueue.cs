@@ -72,7 +72,7 @@ internal sealed partial class PersistentAlertQueue : IAlertQueue
         return key;
     }
 
-    public IReadOnlyList<(QueuedAlert Alert, string Key)> PeekBatch(int count)
+    public IReadOnlyList<(QueuedAlert alert, string queueKey)> PeekBatch(int count)
     {
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(count);
         if (!Directory.Exists(_queueDirectory))

@@ -76,7 +76,7 @@ internal sealed class FileObjectPathCache
         entry.FileObject = fileObject;
         entry.State.Path = filePath;
         entry.State.EventType = FileEventType.Create;
-        entry.State.Confidence = FileActionConfidence.Exact;
+        entry.State.Confidence = FileActionConfidence.High;
         entry.State.PreviousPath = null;
         entry.State.TimestampTicks = now;
         return collision;
