@@ -1,5 +1,6 @@
 using Microsoft.Azure.Devices.Client.Exceptions;
 using Microsoft.Extensions.Logging;
+using Monitor.Services;
 
 namespace Monitor.Workers;
 
@@ -19,7 +20,7 @@ internal sealed partial class TelemetryWorker
         {
             while (!stoppingToken.IsCancellationRequested)
             {
-                Services.DeviceClientAdapter client;
+                DeviceClientAdapter client;
                 try
                 {
                     client = await deviceProvisioner.ConnectWithRetryAsync(stoppingToken).ConfigureAwait(false);
