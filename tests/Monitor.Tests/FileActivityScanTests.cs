@@ -1,0 +1,61 @@
+using Microsoft.Extensions.DependencyInjection;
+using Monitor.Abstraction;
+using Monitor.Abstraction.Models;
+using static Monitor.Tests.FileActivityFolder;
+
+namespace Monitor.Tests;
+
+public class FileActivityScanTests
+{
+    [Fact]
+    public async Task Only_a_media_file_of_allowed_size_whose_hash_passes_the_prefilter_is_matched()
+    {
+        using var folder = new FileActivityFolder();
+        var listed = Jpeg(20_000, seed: 1);
+        var large = folder.PathOf("large.jpg");
+        using (var stream = File.Create(large))
+        {
+            stream.SetLength((50L * 1024 * 1024) + 1); // sparse: past the 50 MB default maximum
+        }
+
+        var paths = new[]
+        {
+            folder.PathOf("missing.jpg"),
+            folder.Write("small.jpg", Jpeg(1_000)),
+            large,
+            folder.Write("notes.txt", "plain text, not a media file"u8.ToArray().Concat(new byte[20_000]).ToArray()),
+            folder.Write("unlisted.jpg", Jpeg(20_000, seed: 2)),
+            folder.Write("listed.jpg", listed),
+        };
+        using var services = FileActivityHost.Build(new FakeKernelTrace(), new FakePrefilter(Sha1(listed)));
+
+        var matches = await FileActivityHost.ScanAsync(
+            services, [.. paths.Select(path => new FileSystemEvent { FilePath = path, Timestamp = DateTime.UtcNow })]);
+
+        Assert.Equal(paths[^1], Assert.Single(matches).FilePath);
+        var metrics = services.GetRequiredService<ScannerMetrics>().SnapshotAndReset();
+        Assert.Equal(
+            (1L, 1L, 1L, 2L, 1L, 1L),
+            (metrics.DetectFileOpenNull, metrics.DetectSizeFilteredSmall, metrics.DetectSizeFilteredLarge,
+             metrics.DetectMagicMatched, metrics.HashPrefilterRejected, metrics.HashPrefilterPassed));
+    }
+
+    [Fact]
+    public async Task The_same_content_written_again_by_the_process_under_another_name_is_a_copy()
+    {
+        using var folder = new FileActivityFolder();
+        var content = Jpeg(20_000);
+        var first = folder.Write("first.jpg", content);
+        var second = folder.Write("second.jpg", content);
+        using var services = FileActivityHost.Build(new FakeKernelTrace(), new FakePrefilter(Sha1(content)));
+
+        var matches = await FileActivityHost.ScanAsync(
+            services,
+            new FileSystemEvent { ProcessId = 5, FilePath = first, EventType = FileEventType.Create, Timestamp = DateTime.UtcNow },
+            new FileSystemEvent { ProcessId = 5, FilePath = second, EventType = FileEventType.Create, Timestamp = DateTime.UtcNow });
+
+        Assert.Equal(2, matches.Count);
+        Assert.Equal((FileEventType.Create, null), (matches[0].EventType, matches[0].PreviousPath));
+        Assert.Equal((FileEventType.Copy, FileActionConfidence.High, first), (matches[1].EventType, matches[1].Confidence, matches[1].PreviousPath));
+    }
+}

@@ -1,0 +1,68 @@
+using Microsoft.Extensions.DependencyInjection;
+using Monitor.Abstraction;
+using Monitor.Abstraction.Models;
+using Monitor.Windows.Caching;
+using static Monitor.Tests.FakeKernelTrace;
+
+namespace Monitor.Tests;
+
+public class FileActivityTraceRunnerTests
+{
+    private const string PathA = @"\Device\HarddiskVolume3\Users\a\photo.jpg";
+
+    [Theory]
+    [InlineData("cleanup", FileEventType.Create)]
+    [InlineData("rename cleanup", FileEventType.Rename)]
+    [InlineData("setinfo:10 cleanup", FileEventType.Rename)]
+    [InlineData("delete cleanup", FileEventType.Delete)]
+    [InlineData("setinfo:13 cleanup", FileEventType.Delete)]
+    [InlineData("setinfo:4 cleanup", FileEventType.Create)]
+    public async Task A_created_file_object_is_reported_once_at_cleanup_with_what_was_done_to_it(string steps, FileEventType expected)
+    {
+        var records = steps.Split(' ').Select(step => Record(step, 9)).Prepend(Create(9, PathA));
+        using var services = FileActivityHost.Build(new FakeKernelTrace([.. records]), new FakePrefilter());
+
+        var reported = Assert.Single(await FileActivityHost.RunTraceAsync(services));
+
+        Assert.Equal((9UL, PathA, expected, FileActionConfidence.High), (reported.FileObject, reported.FilePath, reported.EventType, reported.Confidence));
+        Assert.Equal(expected == FileEventType.Rename ? PathA : null, reported.PreviousPath);
+    }
+
+    [Fact]
+    public async Task Repeats_and_unknown_file_objects_are_counted_not_reported()
+    {
+        using var services = FileActivityHost.Build(
+            new FakeKernelTrace(
+                Create(1, PathA), Record("cleanup", 1),
+                Create(1, PathA), Record("cleanup", 1), // same process and file object again: dedupe
+                Record("rename", 2),                    // never created: set-information miss
+                Record("cleanup", 3)),                  // never created: path miss
+            new FakePrefilter());
+
+        var reported = await FileActivityHost.RunTraceAsync(services);
+
+        Assert.Single(reported);
+        var metrics = services.GetRequiredService<ScannerMetrics>().SnapshotAndReset();
+        Assert.Equal(
+            (6L, 2L, 1L, 1L, 1L),
+            (metrics.TraceEventsRaw, metrics.PathCacheHits, metrics.PathCacheMisses, metrics.TraceDedupFiltered, metrics.SetInfoCacheMisses));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task A_session_zero_process_is_left_out_unless_its_name_is_included(bool included)
+    {
+        Dictionary<string, string?> settings = included ? new() { ["DeviceTwin:ProcessFilter:IncludedProcessNames:0"] = "BACKUP.exe" } : [];
+        using var services = FileActivityHost.Build(
+            new FakeKernelTrace(Create(1, PathA, processId: 7), Record("cleanup", 1, processId: 7)),
+            new FakePrefilter(),
+            settings);
+        services.GetRequiredService<ProcessStateCache>().OnProcessStart(7, "backup.exe", null, Environment.TickCount64, sessionId: 0);
+
+        var reported = await FileActivityHost.RunTraceAsync(services);
+
+        Assert.Equal(included ? 1 : 0, reported.Count);
+        Assert.Equal(included ? 0 : 1, services.GetRequiredService<ScannerMetrics>().SnapshotAndReset().TraceSession0Filtered);
+    }
+}
