@@ -1,8 +1,9 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using Monitor.Abstraction.Providers;
-using Monitor.Windows.Internal;
 using System;
+using System.Buffers.Text;
+using System.Security.Cryptography;
 
 namespace Monitor.Windows.Credentials;
 
@@ -78,6 +79,10 @@ internal sealed partial class WindowsProvisioningKeyProvider : IProvisioningKeyP
             return null;
         }
     }
+
+    /// <summary>A random registration id: 16 random bytes as base64url.</summary>
+    private static string GenerateBase64UrlRegistrationId()
+        => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
 
     [LoggerMessage(EventId = 1, Level = LogLevel.Warning, Message = "RegistrationId write skipped — registry key could not be opened for writing.")]
     static partial void LogRegistrationIdWriteKeyNull(ILogger<WindowsProvisioningKeyProvider> logger);
