@@ -29,7 +29,7 @@ internal static class HostBuilderExtensions
         return builder;
     }
 
-    private static string GetMonitorLogDirectory()
+    internal static string GetMonitorLogDirectory()
     {
         return Path.Join(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),

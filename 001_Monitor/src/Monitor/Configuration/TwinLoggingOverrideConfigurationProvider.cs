@@ -56,7 +56,7 @@ internal sealed class TwinLoggingOverrideConfigurationProvider : IConfigurationP
         IEnumerable<string> earlierKeys,
         string? parentPath)
     {
-        if (_root is null)
+        if (_root is null || !(parentPath + ConfigurationPath.KeyDelimiter).StartsWith(TargetPrefix, StringComparison.OrdinalIgnoreCase))
         {
             return earlierKeys;
         }
@@ -64,7 +64,7 @@ internal sealed class TwinLoggingOverrideConfigurationProvider : IConfigurationP
         // Drilling into Logging:<parent> descends into DeviceTwin:Logging:<parent>.
         var twinPrefix = parentPath is null
             ? SourcePrefix
-            : SourcePrefix + parentPath + ConfigurationPath.KeyDelimiter;
+            : SourcePrefix + (parentPath + ConfigurationPath.KeyDelimiter)[TargetPrefix.Length..];
 
         var childKeys = _root.AsEnumerable()
             .Where(kv => kv.Key.StartsWith(twinPrefix, StringComparison.OrdinalIgnoreCase))
