@@ -44,17 +44,20 @@ public sealed class BloomFilterTests : IDisposable
 
     private static byte[] Signature(byte[] filter) => HMACSHA256.HashData(Convert.FromBase64String(Seed), filter);
 
-    private BloomHashPrefilter Prefilter(string? url, string? seed) => new(
+    private BloomHashPrefilter Prefilter(string? url, string? seed, IDeviceClientHolder? holder = null) => new(
         Options.Create(new BloomFilterOptions { BloomFilterUrl = url, Seed = seed }),
-        _server, NullLogger<BloomHashPrefilter>.Instance, cachePath: CachePath, urlPath: UrlPath);
+        _server, NullLogger<BloomHashPrefilter>.Instance, holder: holder, cachePath: CachePath, urlPath: UrlPath);
 
     [Fact]
-    public async Task Start_DownloadsVerifiesCachesAndLoadsTheFilter()
+    public async Task Start_DownloadsVerifiesCachesLoadsAndReportsTheFilter()
     {
         var filter = Filter(InFilter);
         _server.Files[Url] = filter;
         _server.Files[Url + ".sig"] = Signature(filter);
-        using var prefilter = Prefilter(Url, Seed);
+        var client = new FakeDeviceClient();
+        var holder = new DeviceClientHolder();
+        holder.SetClient(client);
+        using var prefilter = Prefilter(Url, Seed, holder);
 
         await prefilter.StartingAsync(CancellationToken.None);
 
@@ -63,6 +66,7 @@ public sealed class BloomFilterTests : IDisposable
         Assert.False(prefilter.IsLikelyMatch(NotInFilter));
         Assert.Equal(filter, File.ReadAllBytes(CachePath));
         Assert.Equal(Url, File.ReadAllText(UrlPath));
+        Assert.Equal($"{{\"BloomFilterUrl\":\"{Url}\"}}", Assert.Single(client.Reported));
     }
 
     [Theory]
