@@ -1,6 +1,7 @@
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using Monitor.Abstraction.Providers;
+using Monitor.Windows.Internal;
 using System;
 using System.Buffers.Text;
 using System.Security.Cryptography;
