@@ -11,7 +11,7 @@ namespace Monitor.Tests;
 public class FileActivityJobTests
 {
     [Fact]
-    public async Task A_listed_jpeg_written_and_closed_under_the_kernel_trace_is_queued_as_a_detection()
+    public async Task AListedJpegWrittenAndClosedUnderTheKernelTraceIsQueuedAsADetection()
     {
         using var folder = new FileActivityFolder();
         var content = Jpeg(20_000);

@@ -8,7 +8,7 @@ namespace Monitor.Tests;
 public class FileActivityProviderTests
 {
     [Fact]
-    public void Without_the_Windows_calls_each_provider_gives_its_answer_for_a_failed_lookup()
+    public void WithoutTheWindowsCallsEachProviderGivesItsAnswerForAFailedLookup()
     {
         if (OperatingSystem.IsWindows())
         {

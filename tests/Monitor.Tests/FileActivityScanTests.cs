@@ -8,7 +8,7 @@ namespace Monitor.Tests;
 public class FileActivityScanTests
 {
     [Fact]
-    public async Task Only_a_media_file_of_allowed_size_whose_hash_passes_the_prefilter_is_matched()
+    public async Task OnlyAMediaFileOfAllowedSizeWhoseHashPassesThePrefilterIsMatched()
     {
         using var folder = new FileActivityFolder();
         var listed = Jpeg(20_000, seed: 1);
@@ -41,7 +41,7 @@ public class FileActivityScanTests
     }
 
     [Fact]
-    public async Task The_same_content_written_again_by_the_process_under_another_name_is_a_copy()
+    public async Task TheSameContentWrittenAgainByTheProcessUnderAnotherNameIsACopy()
     {
         using var folder = new FileActivityFolder();
         var content = Jpeg(20_000);

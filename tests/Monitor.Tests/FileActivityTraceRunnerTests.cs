@@ -17,7 +17,7 @@ public class FileActivityTraceRunnerTests
     [InlineData("delete cleanup", FileEventType.Delete)]
     [InlineData("setinfo:13 cleanup", FileEventType.Delete)]
     [InlineData("setinfo:4 cleanup", FileEventType.Create)]
-    public async Task A_created_file_object_is_reported_once_at_cleanup_with_what_was_done_to_it(string steps, FileEventType expected)
+    public async Task ACreatedFileObjectIsReportedOnceAtCleanupWithWhatWasDoneToIt(string steps, FileEventType expected)
     {
         var records = steps.Split(' ').Select(step => Record(step, 9)).Prepend(Create(9, PathA));
         using var services = FileActivityHost.Build(new FakeKernelTrace([.. records]), new FakePrefilter());
@@ -29,7 +29,7 @@ public class FileActivityTraceRunnerTests
     }
 
     [Fact]
-    public async Task Repeats_and_unknown_file_objects_are_counted_not_reported()
+    public async Task RepeatsAndUnknownFileObjectsAreCountedNotReported()
     {
         using var services = FileActivityHost.Build(
             new FakeKernelTrace(
@@ -51,7 +51,7 @@ public class FileActivityTraceRunnerTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public async Task A_session_zero_process_is_left_out_unless_its_name_is_included(bool included)
+    public async Task ASessionZeroProcessIsLeftOutUnlessItsNameIsIncluded(bool included)
     {
         Dictionary<string, string?> settings = included ? new() { ["DeviceTwin:ProcessFilter:IncludedProcessNames:0"] = "BACKUP.exe" } : [];
         using var services = FileActivityHost.Build(
