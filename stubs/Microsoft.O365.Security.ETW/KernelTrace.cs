@@ -1,9 +1,11 @@
 // Stand-in for krabsetw's KernelTrace (Microsoft.O365.Security.ETW): the Windows kernel event trace can't be had here.
 // Start watches the folder named by the environment variable ETW_STANDIN_DIR, recursively, and reports each file
-// written (or renamed into place) there to the enabled FileInitIoProvider as a FileIo create record (FileObject,
-// OpenPath) followed by a cleanup record with the same FileObject; the process id is 0 (a folder watch can't tell the
-// writer) and no process records are raised. Without the variable it reports nothing. Start blocks until Stop.
-using System.Threading.Channels;
+// written (or renamed into place) there to the enabled FileInitIoProvider as one FileIo create record (FileObject,
+// OpenPath) followed by a cleanup record with the same FileObject, once no further event for that path has come for
+// half a second (its writer is done with it), as the real trace gives one pair per closed write handle; the process
+// id is 0 (a folder watch can't tell the writer) and no process records are raised. Without the variable it reports
+// nothing. Start blocks until Stop.
+using System.Collections.Concurrent;
 using Microsoft.O365.Security.ETW.Kernel;
 
 namespace Microsoft.O365.Security.ETW;
@@ -13,9 +15,11 @@ public sealed class KernelTrace : IDisposable
 {
     private const byte OpcodeCreate = 64;
     private const byte OpcodeCleanup = 65;
+    private const long QuietMilliseconds = 500;
 
     private readonly List<KernelProvider> _providers = [];
-    private readonly Channel<string> _written = Channel.CreateUnbounded<string>();
+    private readonly ConcurrentDictionary<string, long> _written = new();
+    private readonly CancellationTokenSource _stopped = new();
     private FileSystemWatcher? _watcher;
     private ulong _lastFileObject;
 
@@ -31,15 +35,20 @@ public sealed class KernelTrace : IDisposable
             _watcher = new FileSystemWatcher(folder) { IncludeSubdirectories = true };
             _watcher.Created += OnWritten;
             _watcher.Changed += OnWritten;
+            _watcher.Renamed += (sender, e) => _written.TryRemove(e.OldFullPath, out _);
             _watcher.Renamed += OnWritten;
             _watcher.EnableRaisingEvents = true;
         }
 
-        var reader = _written.Reader;
-        while (reader.WaitToReadAsync().AsTask().GetAwaiter().GetResult())
+        while (!_stopped.Token.WaitHandle.WaitOne(100))
         {
-            while (reader.TryRead(out var path))
+            foreach (var (path, lastEvent) in _written)
             {
+                if (Environment.TickCount64 - lastEvent < QuietMilliseconds || !_written.TryRemove(KeyValuePair.Create(path, lastEvent)))
+                {
+                    continue;
+                }
+
                 var fileObject = ++_lastFileObject;
                 Raise(new EventRecord(OpcodeCreate, 0, new Dictionary<string, object> { ["FileObject"] = fileObject, ["OpenPath"] = path }));
                 Raise(new EventRecord(OpcodeCleanup, 0, new Dictionary<string, object> { ["FileObject"] = fileObject }));
@@ -47,7 +56,7 @@ public sealed class KernelTrace : IDisposable
         }
     }
 
-    public void Stop() => _written.Writer.TryComplete();
+    public void Stop() => _stopped.Cancel();
 
     public void Dispose()
     {
@@ -55,7 +64,7 @@ public sealed class KernelTrace : IDisposable
         _watcher?.Dispose();
     }
 
-    private void OnWritten(object sender, FileSystemEventArgs e) => _written.Writer.TryWrite(e.FullPath);
+    private void OnWritten(object sender, FileSystemEventArgs e) => _written[e.FullPath] = Environment.TickCount64;
 
     private void Raise(IEventRecord record)
     {

@@ -9,15 +9,16 @@ using Monitor.Caching;
 using Monitor.Windows.Caching;
 using Monitor.Windows.Configuration;
 using Monitor.Windows.Internal;
+using Monitor.Windows.Storage;
 
 namespace Monitor.Windows.Etw;
 
 /// <summary>
 /// Runs the kernel trace with the FileIo and process providers until cancelled. Process records go to
-/// <see cref="ProcessEventHandler"/>. A file object's create record caches its path, set-information, delete and
-/// rename records mark it, and its cleanup record becomes one <see cref="TraceFileEvent"/> — unless the same process
-/// and file object were reported within the dedupe window, or the process runs in session 0 and isn't named in
-/// <see cref="ProcessFilterOptions.IncludedProcessNames"/>.
+/// <see cref="ProcessEventHandler"/>. A file object's create record caches its path (a device path resolved to a
+/// drive path), set-information, delete and rename records mark it, and its cleanup record becomes one
+/// <see cref="TraceFileEvent"/> — unless the same process and file object were reported within the dedupe window, or
+/// the process runs in session 0 and isn't named in <see cref="ProcessFilterOptions.IncludedProcessNames"/>.
 /// </summary>
 internal sealed partial class KernelTraceRunner(
     IKernelTrace trace,
@@ -88,7 +89,7 @@ internal sealed partial class KernelTraceRunner(
             switch (record.Opcode)
             {
                 case OpcodeCreate:
-                    if (_paths.Set(record.GetUInt64("FileObject"), record.GetUnicodeString("OpenPath"), Environment.TickCount64))
+                    if (_paths.Set(record.GetUInt64("FileObject"), VolumePathResolver.NormalizeLookupPath(record.GetUnicodeString("OpenPath")), Environment.TickCount64))
                     {
                         metrics.PathCacheEviction();
                     }
