@@ -1,7 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.O365.Security.ETW;
 using Monitor.Abstraction;
 using Monitor.Abstraction.Models;
 using Monitor.Windows.Caching;
+using Monitor.Windows.Etw;
 using static Monitor.Tests.FakeKernelTrace;
 
 namespace Monitor.Tests;
@@ -64,5 +66,16 @@ public class FileActivityTraceRunnerTests
 
         Assert.Equal(included ? 1 : 0, reported.Count);
         Assert.Equal(included ? 0 : 1, services.GetRequiredService<ScannerMetrics>().SnapshotAndReset().TraceSession0Filtered);
+    }
+
+    [Fact]
+    public void AProcessStartIsCachedUnderTheProcessItNamesNotItsCreator()
+    {
+        using var services = FileActivityHost.Build(new FakeKernelTrace(), new FakePrefilter());
+
+        services.GetRequiredService<ProcessEventHandler>().HandleRecord(
+            new EventRecord(1, 4, new Dictionary<string, object> { ["ProcessId"] = 1234u, ["ImageFileName"] = "photos.exe" }));
+
+        Assert.Equal("photos.exe", services.GetRequiredService<ProcessStateCache>().GetProcessInfo(1234)?.Name);
     }
 }

@@ -15,6 +15,7 @@ using Monitor.Configuration;
 using Monitor.Queue;
 using Monitor.Services;
 using Monitor.Telemetry;
+using Monitor.Telemetry.D2C;
 using Monitor.Windows.Credentials;
 using Monitor.Workers;
 
@@ -26,15 +27,13 @@ public sealed class IotHubDrainTests : IDisposable
     private readonly PersistentQueueIngestBuffer _ingest = new();
     private readonly PersistentAlertQueue _queue;
     private readonly FakeCredentialStore _credentials = new();
+    private readonly ScannerMetrics _metrics = new(new ServiceCollection().AddMetrics().BuildServiceProvider().GetRequiredService<IMeterFactory>());
     private readonly DetectionDrainSession _drain;
 
     public IotHubDrainTests()
     {
-        var metrics = new ScannerMetrics(new ServiceCollection().AddMetrics().BuildServiceProvider().GetRequiredService<IMeterFactory>());
-        _queue = new PersistentAlertQueue(_dir, new DpapiAlertQueueEncryption(entropyOverride: new byte[32]), metrics);
-        var provisioner = new DeviceProvisioner(
-            new FakeProvisioningKeyProvider(), _credentials, Options.Create(new IoTHubOptions()), NullLogger<DeviceProvisioner>.Instance);
-        _drain = new DetectionDrainSession(_ingest, _queue, provisioner, new FakePseudonymIdProvider(), metrics, NullLogger<DetectionDrainSession>.Instance);
+        _queue = new PersistentAlertQueue(_dir, new DpapiAlertQueueEncryption(entropyOverride: new byte[32]), _metrics);
+        _drain = CreateDrain(_queue);
     }
 
     public void Dispose() => Directory.Delete(_dir, recursive: true);
@@ -95,6 +94,33 @@ public sealed class IotHubDrainTests : IDisposable
 
         Assert.Empty(client.Sent);
         Assert.Equal(0, _queue.Count);
+    }
+
+    [Fact]
+    public async Task AReplayedEntryWhoseAcknowledgeFailsIsNotResentInTheSameSession()
+    {
+        var envelope = new[] { Detection("AA11", "/home/a.jpg") }.ToD2cEnvelope();
+        _queue.Enqueue(new QueuedAlert { Id = Guid.NewGuid(), PayloadJson = JsonSerializer.Serialize(envelope, TelemetryJsonContext.Default.D2cEnvelope), EnqueuedAt = DateTimeOffset.UtcNow });
+        var client = new FakeDeviceClient { AfterSend = count => { if (count > 1) throw new IOException("resent"); } };
+
+        Assert.False(await CreateDrain(new UndeletableQueue(_queue)).DrainAsync(client, new CancellationToken(canceled: true)));
+
+        Assert.Single(client.Sent);
+        Assert.Equal(1, _queue.Count);
+    }
+
+    private DetectionDrainSession CreateDrain(IAlertQueue queue)
+    {
+        var provisioner = new DeviceProvisioner(
+            new FakeProvisioningKeyProvider(), _credentials, Options.Create(new IoTHubOptions()), NullLogger<DeviceProvisioner>.Instance);
+        return new DetectionDrainSession(_ingest, queue, provisioner, new FakePseudonymIdProvider(), _metrics, NullLogger<DetectionDrainSession>.Instance);
+    }
+
+    private sealed class UndeletableQueue(IAlertQueue inner) : IAlertQueue
+    {
+        public string Enqueue(QueuedAlert alert) => inner.Enqueue(alert);
+        public IReadOnlyList<(QueuedAlert alert, string queueKey)> PeekBatch(int count) => inner.PeekBatch(count);
+        public void Acknowledge(string queueKey) => throw new IOException("locked");
     }
 
     private static DetectionPayload Detection(string sha1, string path)
@@ -163,10 +189,27 @@ public sealed class IotHubTwinTests : IDisposable
     }
 
     [Fact]
+    public async Task AColdStartSyncThatCouldNotSaveTheTwinIsRetriedOnTheNextConnect()
+    {
+        Directory.CreateDirectory(CachePath + ".tmp"); // the cache can't be written
+        var provider = CreateProvider();
+        var client = new FakeDeviceClient { Desired = new TwinCollection("""{"Seed":"1","$version":2}""") };
+
+        await provider.SyncIfNeededAsync(client, CancellationToken.None);
+        await provider.ReportIdentityAsync(client, CancellationToken.None);
+        Directory.Delete(CachePath + ".tmp");
+        await provider.SyncIfNeededAsync(client, CancellationToken.None);
+
+        Assert.Equal(2, client.TwinReads);
+        Assert.Equal(2, ReadCache().GetProperty("$reportedVersion").GetInt64());
+    }
+
+    [Fact]
     public async Task IdentityIsReportedOnce()
     {
         var provider = CreateProvider();
         var client = new FakeDeviceClient();
+        await provider.SyncIfNeededAsync(client, CancellationToken.None);
 
         await provider.ReportIdentityAsync(client, CancellationToken.None);
         await provider.ReportIdentityAsync(client, CancellationToken.None);

@@ -119,6 +119,11 @@ internal sealed partial class DeviceTwinConfigurationProvider : ConfigurationPro
         {
             var twin = await deviceClient.GetTwinAsync(cancellationToken).ConfigureAwait(false);
             await OnDesiredPropertyChangedAsync(twin.Properties.Desired, null).ConfigureAwait(false);
+            if (_lastReportedVersion < (long)twin.Properties.Desired.Version)
+            {
+                throw new InvalidDataException("Desired twin properties were not applied.");
+            }
+
             _initState = TwinInitState.Ready;
             LogColdStartSyncCompleted(_logger);
         }
@@ -316,7 +321,7 @@ internal sealed partial class DeviceTwinConfigurationProvider : ConfigurationPro
 
     /// <summary>
     /// Reports agent identity (version, OS, machine name) as twin reported properties.
-    /// No-op once already reported this session.
+    /// No-op once already reported this session with the twin configuration loaded.
     /// </summary>
     public async Task ReportIdentityAsync(IDeviceClient deviceClient, CancellationToken cancellationToken)
     {
@@ -344,7 +349,12 @@ internal sealed partial class DeviceTwinConfigurationProvider : ConfigurationPro
             };
 
             await deviceClient.UpdateReportedPropertiesAsync(reported, cancellationToken).ConfigureAwait(false);
-            _initState = TwinInitState.IdentityReported;
+            if (_initState == TwinInitState.Ready)
+            {
+                // A failed cold-start sync stays pending, to be retried on the next connect.
+                _initState = TwinInitState.IdentityReported;
+            }
+
             LogAgentIdentityReported(_logger);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)

@@ -170,6 +170,9 @@ internal sealed partial class DetectionDrainSession(
 
                     var outcome = await TrySendAndAcknowledge(deviceClient, entry, sha1, queueKey, ct).ConfigureAwait(false);
                     if (outcome == SendOutcome.Reconnect) return true;
+
+                    // Sent: an entry whose acknowledge failed is left for a later session, not resent in this one.
+                    failedQueueKeys.Add(queueKey);
                 }
 
                 if (!hadReplayEntries) break;

@@ -6,7 +6,8 @@ namespace Monitor.Windows.Storage;
 
 /// <summary>
 /// Drive type (<see cref="DriveType"/> as text, e.g. "Removable") and volume serial of the volume a path lies on;
-/// the serial is empty when the volume doesn't give one. Null for a path without a root.
+/// the serial is empty when the volume doesn't give one. Null for a path without a drive root (a share, or a device
+/// without a drive letter).
 /// </summary>
 internal sealed class StorageDeviceInfoProvider : IStorageDeviceInfoProvider
 {
@@ -18,9 +19,19 @@ internal sealed class StorageDeviceInfoProvider : IStorageDeviceInfoProvider
             return null;
         }
 
+        DriveInfo drive;
+        try
+        {
+            drive = new DriveInfo(root);
+        }
+        catch (ArgumentException)
+        {
+            return null;
+        }
+
         return new StorageDeviceInfo
         {
-            Type = new DriveInfo(root).DriveType.ToString(),
+            Type = drive.DriveType.ToString(),
             Serial = GetVolumeSerial(root),
         };
     }

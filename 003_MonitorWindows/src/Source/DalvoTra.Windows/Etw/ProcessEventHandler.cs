@@ -49,7 +49,8 @@ internal sealed partial class ProcessEventHandler
         try
         {
             var opcode = record.Opcode;
-            var pid = record.ProcessId;
+            // The header's process is the creator (or the rundown context); the payload names the process itself.
+            var pid = record.GetUInt32("ProcessId");
 
             // Capture tick count at record-receipt time.
             var startTime = Environment.TickCount64;
