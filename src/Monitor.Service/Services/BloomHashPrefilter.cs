@@ -367,7 +367,7 @@ internal sealed partial class BloomHashPrefilter : IHashPrefilter, IHostedLifecy
       if (client is null)
         return false;
 
-      var twin = JsonSerializer.Serialize(new Props<string>(options.BloomFilterUrl));
+      var twin = JsonSerializer.Serialize(new BloomFilterReportedProperties(options.BloomFilterUrl));
       await client.UpdateReportedPropertiesAsync(
         new TwinCollection(twin),
         cancellationToken).ConfigureAwait(false);

@@ -1,4 +1,4 @@
 namespace Monitor.Services;
 
 /// <summary>Reported twin properties for an applied Bloom filter, under the desired property's name.</summary>
-internal sealed record Props<T>(T? BloomFilterUrl);
+internal sealed record BloomFilterReportedProperties(string? BloomFilterUrl);
