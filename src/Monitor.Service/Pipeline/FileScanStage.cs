@@ -79,7 +79,7 @@ internal sealed partial class FileScanStage : PipelineStage<FileSystemEvent, Has
             length = _getFileLength(handle);
         }
         catch (Exception ex) when (ex is NotSupportedException
-            or System.IO.IOException { HResult: unchecked((int)0x80070057) or unchecked((int)0x80070001) })
+            or System.IO.IOException { HResult: Win32HResults.ErrorInvalidParameter or Win32HResults.ErrorInvalidFunction })
         {
             // RandomAccess.GetLength throws NotSupportedException for non-regular files (FIFO/pipe/device) on
             // Unix; on Windows such handles fail with ERROR_INVALID_PARAMETER (0x80070057) or
@@ -147,10 +147,10 @@ internal sealed partial class FileScanStage : PipelineStage<FileSystemEvent, Has
 
         // SHA1.HashDataAsync handles streaming internally: it reads and feeds blocks until the stream returns 0 bytes.
         long hashStartedAt = System.Diagnostics.Stopwatch.GetTimestamp();
-        var byteCount = System.Buffers.ArrayPool<byte>.Shared.Rent(20);
+        var hashBuffer = System.Buffers.ArrayPool<byte>.Shared.Rent(20);
         try
         {
-            var hash = byteCount.AsMemory(0, 20);
+            var hash = hashBuffer.AsMemory(0, 20);
 
             var bytesRead = await SHA1.HashDataAsync(stream, hash, ct).ConfigureAwait(false);
 
@@ -210,7 +210,7 @@ internal sealed partial class FileScanStage : PipelineStage<FileSystemEvent, Has
         }
         finally
         {
-            System.Buffers.ArrayPool<byte>.Shared.Return(byteCount);
+            System.Buffers.ArrayPool<byte>.Shared.Return(hashBuffer);
         }
     }
 

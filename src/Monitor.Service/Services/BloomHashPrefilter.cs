@@ -126,13 +126,13 @@ internal sealed partial class BloomHashPrefilter : IHashPrefilter, IHostedLifecy
     {
       current = Volatile.Read(ref this._state);
 
-      var sourcePath = source is FilterSource s
+      var filterName = source is FilterSource s
         ? (s.LocalPath is null && s.Url is null ? null : Path.GetFileNameWithoutExtension(s.LocalPath ?? s.Url))
         : current?.FilterName;
 
       var lastApplied = source ?? current?.LastApplied ?? default;
 
-      next = new(filter, sourcePath, lastApplied);
+      next = new(filter, filterName, lastApplied);
     }
     while (Interlocked.CompareExchange(ref this._state, next, current) != current);
   }

@@ -62,9 +62,9 @@ internal static class AgentIdentity
     private static string ResolveVersion()
     {
         var asm = Assembly.GetExecutingAssembly();
-        var infoAttr = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
-        if (!string.IsNullOrWhiteSpace(infoAttr))
-            return StripBuildMetadata(infoAttr);
+        var informationalVersion = asm.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+        if (!string.IsNullOrWhiteSpace(informationalVersion))
+            return StripBuildMetadata(informationalVersion);
 
         return asm.GetName().Version?.ToString() ?? "unknown";
     }
