@@ -43,7 +43,7 @@ internal sealed partial class DeviceTwinConfigurationProvider : ConfigurationPro
         _persistPath = persistPath;
         _sectionPrefix = sectionPrefix;
         _logger = logger;
-        _exitAction = exitAction ?? (static () => Environment.Exit(78));
+        _exitAction = exitAction ?? (static () => Environment.Exit(ExitCodes.RestartRequested));
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ internal sealed partial class DeviceTwinConfigurationProvider : ConfigurationPro
         {
             var twin = await deviceClient.GetTwinAsync(cancellationToken).ConfigureAwait(false);
             await OnDesiredPropertyChangedAsync(twin.Properties.Desired, null).ConfigureAwait(false);
-            if (_lastReportedVersion < (long)twin.Properties.Desired.Version)
+            if (_lastReportedVersion < twin.Properties.Desired.Version)
             {
                 throw new InvalidDataException("Desired twin properties were not applied.");
             }
@@ -133,9 +133,9 @@ internal sealed partial class DeviceTwinConfigurationProvider : ConfigurationPro
         }
     }
 
-    private Task OnDesiredPropertyChangedAsync(TwinCollection desiredProperties, object? e)
+    private Task OnDesiredPropertyChangedAsync(TwinCollection desiredProperties, object? userContext)
     {
-        var version = (long)desiredProperties.Version;
+        var version = desiredProperties.Version;
 
         LogDesiredPropertyUpdateReceived(_logger, version);
 

@@ -199,8 +199,7 @@ internal sealed partial class DetectionDrainSession(
                     for (var groupIndex = 0; groupIndex < groupedBatch.Length; groupIndex++)
                     {
                         var group = groupedBatch[groupIndex];
-                        var groupArray = group.ToArray();
-                        var aggregated = groupArray.ToD2cEnvelope();
+                        var aggregated = group.ToArray().ToD2cEnvelope();
                         var queued = new QueuedAlert
                         {
                             Id = Guid.NewGuid(),
@@ -266,8 +265,7 @@ internal sealed partial class DetectionDrainSession(
     {
         for (var i = startIndex; i < groups.Length; i++)
         {
-            var groupArray = groups[i].ToArray();
-            var aggregated = groupArray.ToD2cEnvelope();
+            var aggregated = groups[i].ToArray().ToD2cEnvelope();
             var queued = new QueuedAlert
             {
                 Id = Guid.NewGuid(),
