@@ -59,8 +59,7 @@ internal sealed class FileObjectPathCache
     private static int HashSlot(ulong fileObject, int mask)
     {
         var hash = unchecked(fileObject * 11400714819323198485UL);
-        int slot = unchecked((int)(hash >> 48) & mask);
-        return slot;
+        return unchecked((int)(hash >> 48) & mask);
     }
 
     /// <summary>

@@ -85,7 +85,7 @@ internal sealed partial class ProcessStateCache(
         {
             return _entries.TryGetValue(pid, out var entry) && entry.SessionId is { } sid
                 ? sid == 0
-                : (bool?)null;
+                : null;
         }
         finally
         {
@@ -324,7 +324,7 @@ internal sealed partial class ProcessStateCache(
             return null;
         }
 
-        ProcessInfo? unmatchedExitedEntry = null;
+        ProcessInfo? result = null;
         _lock.EnterWriteLock();
         try
         {
@@ -336,11 +336,11 @@ internal sealed partial class ProcessStateCache(
                 if (existing.ExitedAt.HasValue)
                 {
                     _entries[pid] = new Entry(info.Value.Name, normalizedSid, existing.SessionId, normalizedImagePath, ImagePathQueried: true, ExitedAt: existing.ExitedAt, existing.StartedAt);
-                    unmatchedExitedEntry = info;
+                    result = info;
                 }
                 else if (existing.ImagePathQueried || existing.ImagePath != null)
                 {
-                    unmatchedExitedEntry = new ProcessInfo(pid, existing.Name, existing.SidBytes, existing.ImagePath);
+                    result = new ProcessInfo(pid, existing.Name, existing.SidBytes, existing.ImagePath);
                 }
                 else
                 {
@@ -356,7 +356,7 @@ internal sealed partial class ProcessStateCache(
         {
             _lock.ExitWriteLock();
         }
-        return unmatchedExitedEntry ?? info;
+        return result ?? info;
     }
 
     private const uint ProcessQueryLimitedInformation = 0x1000;

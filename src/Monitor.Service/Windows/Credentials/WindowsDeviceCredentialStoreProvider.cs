@@ -105,7 +105,7 @@ internal sealed partial class WindowsDeviceCredentialStoreProvider : IDeviceCred
     private byte[] GetOrCreateEntropy()
     {
         using var key = Registry.LocalMachine.CreateSubKey(_registryKeyPath, writable: true)!;
-        var value = key.GetValue("DeviceEntropy") as byte[];
+        var value = key.GetValue(WindowsDpapiEntropy.RegistryValueName) as byte[];
 
         if (value == null || value.Length != WindowsDpapiEntropy.EntropyKeySize)
             LogNewEntropyKeyGenerated(_logger);

@@ -24,7 +24,7 @@ internal sealed partial class ProcessEventHandler
     // ETW Process provider opcodes
     private const byte OpcodeProcessStart = 1;
     private const byte OpcodeProcessExit = 2;
-    // OpcodeProcessDCStart (3) fires for pre-existing processes during the
+    // OpcodeProcessDcStart (3) fires for pre-existing processes during the
     // session start rundown. Same field layout as Start — treat identically.
     private const byte OpcodeProcessDcStart = 3;
 
@@ -53,7 +53,7 @@ internal sealed partial class ProcessEventHandler
             var pid = record.GetUInt32("ProcessId");
 
             // Capture tick count at record-receipt time.
-            var startTime = Environment.TickCount64;
+            var now = Environment.TickCount64;
 
             switch (opcode)
             {
@@ -72,8 +72,7 @@ internal sealed partial class ProcessEventHandler
                         string? resolvedImagePath = null;
                         try
                         {
-                            var resolveResult = _imagePathResolver.TryGetImagePath(pid, out var path);
-                            if (resolveResult && !string.IsNullOrWhiteSpace(path))
+                            if (_imagePathResolver.TryGetImagePath(pid, out var path) && !string.IsNullOrWhiteSpace(path))
                                 resolvedImagePath = path;
                         }
                         catch (Exception resolveEx) { LogUnexpectedImagePathResolutionError(_logger, pid, resolveEx); }
@@ -82,14 +81,14 @@ internal sealed partial class ProcessEventHandler
                         var sessionIdConverted = KernelTraceRunner.ProcessIdToSessionId(pid, out var sessionId);
                         if (!sessionIdConverted) _metrics.TraceSession0Dropped();
                         _processCache.OnProcessStart(
-                            pid, name, sid, startTime, resolvedImagePath, sessionId: sessionIdConverted ? sessionId : null);
+                            pid, name, sid, now, resolvedImagePath, sessionId: sessionIdConverted ? sessionId : null);
 
                         break;
                     }
 
                 case OpcodeProcessExit:
                     {
-                        _processCache.OnProcessExit(pid, startTime);
+                        _processCache.OnProcessExit(pid, now);
                         break;
                     }
             }
