@@ -23,7 +23,7 @@ namespace Monitor.Workers;
 /// </summary>
 /// <remarks>
 /// <para>
-/// Owned by <see cref="IotHubSupervisor"/> and constructed fresh for each new
+/// Owned by <see cref="TelemetryWorker"/> and constructed fresh for each new
 /// <see cref="IDeviceClient"/> session, making the supervisor the single authority on
 /// connection health and reconnect timing.
 /// </para>
