@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Monitor.Abstraction;
 using Monitor.Abstraction.Models;
+using Monitor.Detection;
 using static Monitor.Tests.FileActivityFolder;
 
 namespace Monitor.Tests;
@@ -57,5 +58,17 @@ public class FileActivityScanTests
         Assert.Equal(2, matches.Count);
         Assert.Equal((FileEventType.Create, null), (matches[0].EventType, matches[0].PreviousPath));
         Assert.Equal((FileEventType.Copy, FileActionConfidence.High, first), (matches[1].EventType, matches[1].Confidence, matches[1].PreviousPath));
+    }
+
+    [Fact]
+    public async Task AJpegXlInItsContainerIsMatchedAsAnImage()
+    {
+        using var folder = new FileActivityFolder();
+        byte[] content = [0, 0, 0, 0x0C, (byte)'J', (byte)'X', (byte)'L', (byte)' ', 0x0D, 0x0A, 0x87, 0x0A, .. Jpeg(20_000)[3..]];
+        using var services = FileActivityHost.Build(new FakeKernelTrace(), new FakePrefilter(Sha1(content)));
+
+        var matches = await FileActivityHost.ScanAsync(services, new FileSystemEvent { FilePath = folder.Write("image.jxl", content), Timestamp = DateTime.UtcNow });
+
+        Assert.Equal((FileMagicKind.JpegXl, MediaCategory.Image), (Assert.Single(matches).Kind, matches[0].Category));
     }
 }

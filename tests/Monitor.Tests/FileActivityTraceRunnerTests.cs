@@ -1,7 +1,9 @@
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.O365.Security.ETW;
 using Monitor.Abstraction;
 using Monitor.Abstraction.Models;
+using Monitor.Abstraction.Providers;
 using Monitor.Windows.Caching;
 using Monitor.Windows.Etw;
 using static Monitor.Tests.FakeKernelTrace;
@@ -77,5 +79,34 @@ public class FileActivityTraceRunnerTests
             new EventRecord(1, 4, new Dictionary<string, object> { ["ProcessId"] = 1234u, ["ImageFileName"] = "photos.exe" }));
 
         Assert.Equal("photos.exe", services.GetRequiredService<ProcessStateCache>().GetProcessInfo(1234)?.Name);
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AProcessStartedWhileTheProcessIsLookedUpKeepsWhatTheLookupFound(bool cachedWithoutImagePath)
+    {
+        using var services = FileActivityHost.Build(new FakeKernelTrace(), new FakePrefilter());
+        var lookup = new RacingProcessLookup();
+        using var cache = new ProcessStateCache(lookup, services.GetRequiredService<ScannerMetrics>(), NullLogger<ProcessStateCache>.Instance);
+        if (cachedWithoutImagePath)
+        {
+            cache.OnProcessStart(7, "photos.exe", null, now: 1);
+        }
+        lookup.DuringLookup = () => cache.OnProcessStart(7, "photos.exe", null, now: 2);
+
+        Assert.Equal(@"C:\photos.exe", cache.GetProcessInfo(7)?.ImagePath);
+    }
+
+    /// <summary>A process lookup during which a Process-Start for the same id arrives.</summary>
+    private sealed class RacingProcessLookup : IProcessInfoProvider
+    {
+        public Action DuringLookup { get; set; } = () => { };
+
+        public ProcessInfo? GetProcessInfo(uint processId)
+        {
+            DuringLookup();
+            return new ProcessInfo(processId, "photos.exe", null, @"C:\photos.exe");
+        }
     }
 }

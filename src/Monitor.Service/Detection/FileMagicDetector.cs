@@ -120,6 +120,17 @@ internal static class FileMagicDetector
         },
         new()
         {
+            // JPEG XL container: its signature box comes before the ftyp box.
+            Kind = FileMagicKind.JpegXl, Category = MediaCategory.Image, Offset = 0,
+            Bytes =
+            [
+                0x00, 0x00, 0x00, 0x0C,
+                (byte)'J', (byte)'X', (byte)'L', (byte)' ',
+                0x0D, 0x0A, 0x87, 0x0A,
+            ],
+        },
+        new()
+        {
             Kind = FileMagicKind.Psd, Category = MediaCategory.Image, Offset = 0,
             Bytes = [(byte)'8', (byte)'B', (byte)'P', (byte)'S'],
         },

@@ -290,7 +290,7 @@ internal sealed partial class ProcessStateCache(
             {
                 if (!_entries.TryGetValue(pid, out Entry? latest) || latest.StartedAt != cachedEntry.StartedAt)
                 {
-                    return updated;
+                    return fallbackInfo;
                 }
 
                 if (latest.ImagePath != null)
@@ -344,7 +344,7 @@ internal sealed partial class ProcessStateCache(
                 }
                 else
                 {
-                    return null;
+                    return info;
                 }
             }
             else
